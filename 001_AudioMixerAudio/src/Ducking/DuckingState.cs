@@ -1,0 +1,15 @@
+using NAudio.CoreAudioApi;
+using AudioMixer.Audio.Sessions;
+
+namespace AudioMixer.Audio.Ducking;
+
+/// <summary>
+/// Phases of lowering and restoring other audio while ducking.
+/// </summary>
+public enum DuckingState
+{
+    Idle,
+    Attacking,
+    Ducked,
+    Releasing
+}
