@@ -173,14 +173,4 @@ namespace AudioMixer.Audio.Devices
             }
         }
     }
-
-    public interface IDeviceService
-    {
-        event EventHandler? DevicesChanged;
-        IReadOnlyList<AudioDeviceModel> GetOutputDevices();
-        IReadOnlyList<AudioDeviceModel> GetInputDevices();
-        IReadOnlyList<AudioDeviceModel> GetVirtualCableDevices();
-        AudioDeviceModel? GetDefaultOutputDevice();
-        AudioDeviceModel? GetDefaultInputDevice();
-    }
 }
