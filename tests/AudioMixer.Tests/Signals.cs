@@ -7,8 +7,9 @@ namespace AudioMixer.Tests;
 /// </summary>
 internal static class Signals
 {
-    public static float[] Sine(float frequency, int sampleRate, int count, float amplitude = 0.5f) =>
-        Enumerable.Range(0, count).Select(i => amplitude * MathF.Sin(2 * MathF.PI * frequency * i / sampleRate)).ToArray();
+    /// <summary>A tone of the given number of frames, interleaved over the channels.</summary>
+    public static float[] Sine(float frequency, int sampleRate, int frames, float amplitude = 0.5f, int channels = 1) =>
+        Enumerable.Range(0, frames * channels).Select(i => amplitude * MathF.Sin(2 * MathF.PI * frequency * (i / channels) / sampleRate)).ToArray();
 
     public static IWaveProvider Provider(float[] samples, int sampleRate, int channels = 1)
     {
@@ -39,4 +40,27 @@ internal static class Signals
     }
 
     public static float Rms(IEnumerable<float> samples) => MathF.Sqrt(samples.Select(s => s * s).DefaultIfEmpty().Average());
+
+    /// <summary>
+    /// Median over 20 ms blocks of a channel's amplitude at a frequency, so that a gap in the
+    /// stream spoils one block and not the whole measure.
+    /// </summary>
+    public static double Amplitude(float[] samples, double frequency, int sampleRate, int channels = 1, int channel = 0)
+    {
+        var ch = samples.Where((_, i) => i % channels == channel).ToArray();
+        int block = sampleRate / 50;
+        var amplitudes = new List<double>();
+        for (int start = 0; start + block <= ch.Length; start += block)
+        {
+            double re = 0, im = 0;
+            for (int i = 0; i < block; i++)
+            {
+                re += ch[start + i] * Math.Cos(2 * Math.PI * frequency * i / sampleRate);
+                im += ch[start + i] * Math.Sin(2 * Math.PI * frequency * i / sampleRate);
+            }
+            amplitudes.Add(2 * Math.Sqrt(re * re + im * im) / block);
+        }
+        amplitudes.Sort();
+        return amplitudes.Count == 0 ? 0 : amplitudes[amplitudes.Count / 2];
+    }
 }
