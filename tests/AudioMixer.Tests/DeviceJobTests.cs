@@ -91,6 +91,24 @@ public class DeviceJobTests
     }
 
     [Fact]
+    public void SessionThatStartsAfterARefreshIsAdded()
+    {
+        new DeviceRig().Wav("game.wav", Signals.Sine(440, 8000, 800), 8000)
+            .Devices("{'devices':[{'id':'speakers','name':'Speakers','flow':'Render','default':true," +
+                "'sessions':[{'id':'game','pid':4545,'name':'Game','file':'game.wav','startMs':300}]}]}");
+        var service = new SessionService();
+        var added = new List<string>();
+        service.SessionAdded += (_, s) => { lock (added) added.Add(s.SessionId); };
+
+        service.RefreshSessions();
+        Assert.Empty(service.Sessions);
+
+        Assert.True(DeviceRig.Until(() => { lock (added) return added.Contains("game"); }));
+        Assert.Equal(["game"], service.Sessions.Select(s => s.SessionId));
+        service.Dispose();
+    }
+
+    [Fact]
     public void DuckingLowersOtherAppsWhileTheMicIsLoudAndPutsThemBack()
     {
         new DeviceRig().Wav("voice.wav", DeviceRig.Burst(440, 16000, 0.5, 2), 16000)

@@ -110,7 +110,7 @@ public class SessionService : ISessionService
         {
             // Invoked on a COM thread; the lock is released while building the model, because the
             // constructor does process lookups.
-            if (newSession is not AudioSessionControl ctrl) return;
+            var ctrl = new AudioSessionControl(newSession);
             if (ctrl.GetProcessID == 0) return;
 
             string sid = ctrl.GetSessionIdentifier;
