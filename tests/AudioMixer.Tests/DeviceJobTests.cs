@@ -202,4 +202,27 @@ public class DeviceJobTests
         Assert.False(mix.IsMixing);
         Assert.False(loopback.IsCapturing);
     }
+
+    [Fact]
+    public void MixConvertsAMonoMicAtAnotherRateToTheLoopbackLayout()
+    {
+        var rig = new DeviceRig()
+            .Wav("voice.wav", Signals.Sine(440, 44100, 88200), 44100)
+            .Wav("silence.wav", new float[9600], 48000, 2)
+            .Devices("{'devices':[" + Microphone + ",{'id':'speakers','name':'Speakers','flow':'Render','default':true," +
+                "'sessions':[{'id':'quiet','pid':4242,'name':'Quiet','file':'silence.wav'}]}," +
+                "{'id':'cable','name':'CABLE Input','flow':'Render','out':'cable-out.wav'}]}");
+        using var mic = new MicrophoneCapture();
+        using var mix = new MixEngine(new LoopbackCaptureService(), mic);
+        mic.Start("mic");
+
+        mix.Start("speakers", "cable");
+        Thread.Sleep(800);
+        mix.Stop();
+
+        var sent = rig.ReadOut("cable-out.wav", out var format).Skip(48000 * 2 / 5).ToArray();
+        Assert.Equal(2, format.Channels);
+        for (int channel = 0; channel < 2; channel++)
+            Assert.InRange(Signals.CrossingRate(sent, 48000, 2, channel), 400, 480);
+    }
 }

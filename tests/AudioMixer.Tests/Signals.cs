@@ -29,14 +29,17 @@ internal static class Signals
         return samples;
     }
 
-    /// <summary>Sign changes per second of one channel of interleaved samples.</summary>
+    /// <summary>
+    /// A channel's frequency from the median spacing of its zero crossings, so that gaps of silence
+    /// in the stream do not count; a sign change across a step under 0.01 is no crossing.
+    /// </summary>
     public static double CrossingRate(float[] samples, int sampleRate, int channels = 1, int channel = 0)
     {
         var ch = samples.Where((_, i) => i % channels == channel).ToArray();
-        int crossings = 0;
-        for (int i = 1; i < ch.Length; i++)
-            if ((ch[i - 1] < 0) != (ch[i] < 0)) crossings++;
-        return crossings / 2.0 * sampleRate / ch.Length;
+        var crossings = Enumerable.Range(1, Math.Max(0, ch.Length - 1))
+            .Where(i => (ch[i - 1] < 0) != (ch[i] < 0) && Math.Abs(ch[i] - ch[i - 1]) > 0.01f).ToArray();
+        var spacings = crossings.Zip(crossings.Skip(1), (a, b) => b - a).Order().ToArray();
+        return spacings.Length == 0 ? 0 : sampleRate / (2.0 * spacings[spacings.Length / 2]);
     }
 
     public static float Rms(IEnumerable<float> samples) => MathF.Sqrt(samples.Select(s => s * s).DefaultIfEmpty().Average());

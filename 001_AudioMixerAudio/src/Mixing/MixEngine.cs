@@ -191,7 +191,7 @@ public sealed class MixEngine : IMixEngine
             // Per-sample karıştırma: loopback + mic, sonra gain/master.
             _directMix = new DirectMixWaveProvider(
                 loopback: LoopbackEq,
-                mic: MicPitch,
+                mic: ResampleIfNeeded(MicPitch.ToSampleProvider(), micFormat, floatFormat).ToWaveProvider(),
                 getLoopVol: () => _monitorSuppressed ? 0f : Math.Clamp(_loopbackInputGain * _loopbackDuckLevel, 0f, 10f),
                 getMicVol: () => _micEnabled ? _micGainValue : 0f,
                 getMasterVol: () => _masterGainValue
