@@ -5,8 +5,7 @@ namespace NAudio.CoreAudioApi;
 public enum DataFlow
 {
     Render,
-    Capture,
-    All
+    Capture
 }
 
 /// <summary>Role a default endpoint is asked for; every role has the same default here.</summary>
@@ -24,8 +23,7 @@ public enum DeviceState
     Active = 1,
     Disabled = 2,
     NotPresent = 4,
-    Unplugged = 8,
-    All = 15
+    Unplugged = 8
 }
 
 /// <summary>How an output stream shares its device.</summary>

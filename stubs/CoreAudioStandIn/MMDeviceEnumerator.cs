@@ -13,7 +13,7 @@ public class MMDeviceEnumerator : IDisposable
 
     public MMDeviceCollection EnumerateAudioEndPoints(DataFlow dataFlow, DeviceState dwStateMask) =>
         new(_system.Endpoints
-            .Where(e => (dataFlow == DataFlow.All || e.Flow == dataFlow) && (e.State & dwStateMask) != 0)
+            .Where(e => e.Flow == dataFlow && (e.State & dwStateMask) != 0)
             .Select(e => new MMDevice(e))
             .ToList());
 
