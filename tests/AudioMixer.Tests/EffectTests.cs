@@ -45,6 +45,11 @@ public class EffectTests
         var tail = Signals.Read(reverb, input.Length).Skip(Rate / 10 + 100).Take(Rate / 10);
 
         Assert.True(Signals.Rms(tail) > 0.01f);
+
+        var held = Enumerable.Repeat(0.1f, Rate / 2).Concat(new float[Rate * 10]).ToArray();
+        var fullRoom = new ReverbWaveProvider(Signals.Provider(held, Rate)) { IsEnabled = true, RoomSize = 1f };
+        var output = Signals.Read(fullRoom, held.Length);
+        Assert.True(Signals.Rms(output.TakeLast(Rate)) < 0.1f * Signals.Rms(output.Skip(Rate / 2).Take(Rate)));
     }
 
     [Fact]

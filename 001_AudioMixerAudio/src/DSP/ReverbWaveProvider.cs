@@ -72,9 +72,9 @@ public sealed class ReverbWaveProvider : IWaveProvider
         var span = MemoryMarshal.Cast<byte, float>(buffer.AsSpan(offset, read));
         int ch   = _channels;
 
-        // Maps RoomSize 0–1 to comb feedback of 0.15–1.0; at 1.0 the loop is kept bounded only by
-        // the damping and the final clamp.
-        float feedback = 0.15f + 0.85f * _roomSize;
+        // Maps RoomSize 0–1 to comb feedback of 0.15–0.98, so the loop gain stays below one even at
+        // DC, which the damping low-pass passes in full.
+        float feedback = 0.15f + 0.83f * _roomSize;
         // Damping is capped at 0.4, so the low-pass in the feedback path always passes at least
         // 60% of the delayed sample.
         float damp     = 0.4f  * _damping;
