@@ -128,12 +128,29 @@ public class DeviceJobTests
         Assert.True(DeviceRig.Until(() => engine.State == DuckingState.Idle));
         Assert.Equal(0.8f, music.Volume, 3);
 
+        music.Volume = 0.5f;
+        engine.IsEnabled = false;
+        Assert.Equal(0.5f, music.Volume, 3);
+        engine.IsEnabled = true;
+
         mic.Start("mic");
         Assert.True(DeviceRig.Until(() => engine.State == DuckingState.Ducked));
         mic.Stop();
         engine.IsEnabled = false;
-        Assert.Equal(0.8f, music.Volume, 3);
+        Assert.Equal(0.5f, music.Volume, 3);
         Assert.Equal(DuckingState.Idle, engine.State);
+
+        engine.IsEnabled = true;
+        mic.Start("mic");
+        Assert.True(DeviceRig.Until(() => engine.State == DuckingState.Ducked));
+        mic.Stop();
+        engine.UpdateSettings(new DuckingSettings { IsEnabled = false });
+        Assert.Equal(0.5f, music.Volume, 3);
+        Assert.Equal(DuckingState.Idle, engine.State);
+
+        music.Volume = 0.6f;
+        engine.Dispose();
+        Assert.Equal(0.6f, music.Volume, 3);
         sessions.Dispose();
     }
 

@@ -38,10 +38,10 @@ public class DuckingEngine : IDisposable
         set
         {
             // Disabling while ducked must put the saved volumes back first, or the targets stay
-            // lowered once RMS events stop being handled.
+            // lowered once RMS events stop being handled; while Idle the current volumes are kept.
             bool was = _settings.IsEnabled;
             _settings.IsEnabled = value;
-            if (was && !value)
+            if (was && !value && _state != DuckingState.Idle)
             {
                 RestoreOriginalVolumes();
                 TransitionTo(DuckingState.Idle);
@@ -76,6 +76,11 @@ public class DuckingEngine : IDisposable
     {
         _settings = settings;
         _envelope.UpdateTimings(settings.AttackMs, settings.ReleaseMs, 100f);
+        if (!settings.IsEnabled && _state != DuckingState.Idle)
+        {
+            RestoreOriginalVolumes();
+            TransitionTo(DuckingState.Idle);
+        }
     }
 
     // ----------------------------------------------------------------
@@ -259,11 +264,12 @@ public class DuckingEngine : IDisposable
     public void Dispose()
     {
         if (_disposed) return;
-        // Restore volumes before releasing COM references
-        RestoreOriginalVolumes();
-        TransitionTo(DuckingState.Idle);
-        // Unsubscribing comes after the restore, so an RMS event may still arrive between the two.
+        // Unsubscribing comes before the restore, so no later RMS event lowers the volumes again.
         _micCapture.RmsUpdated -= OnMicRmsUpdated;
+        // Restore volumes before releasing COM references
+        if (_state != DuckingState.Idle)
+            RestoreOriginalVolumes();
+        TransitionTo(DuckingState.Idle);
         _disposed = true;
     }
 }
