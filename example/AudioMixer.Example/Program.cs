@@ -53,7 +53,7 @@ if (settings.IsMixingEnabled)
     var source = settings.SelectedOutputDeviceId ?? devices.GetDefaultOutputDevice()?.Id;
     var cable = settings.VirtualCableDeviceId
         ?? devices.GetVirtualCableDevices().FirstOrDefault(DeviceService.IsVirtualCable)?.Id;
-    mix.Start(source, cable!);
+    mix.Start(source, cable);
     if (mix.IsMixing)
         Console.WriteLine($"Mixing {source}{(mix.MicEnabled ? " and the microphone" : "")} into {cable}");
 }

@@ -191,8 +191,8 @@ public class DeviceJobTests
             .Wav("voice.wav", Signals.Sine(1000, 48000, 96000, 0.4f, 2), 48000, 2)
             .Wav("music.wav", Signals.Sine(300, 48000, 96000, 0.2f, 2), 48000, 2)
             .Devices("{'devices':[{'id':'mic','name':'Microphone','flow':'Capture','default':true,'file':'voice.wav'}," +
-                "{'id':'speakers','name':'Speakers','flow':'Render','default':true,'sessions':[{'id':'music','pid':4242,'name':'Music','file':'music.wav'}]}," +
-                "{'id':'cable','name':'CABLE Input (VB-Audio Virtual Cable)','flow':'Render','out':'cable-out.wav'}]}");
+                "{'id':'speakers','name':'Speakers','flow':'Render','sessions':[{'id':'music','pid':4242,'name':'Music','file':'music.wav'}]}," +
+                "{'id':'cable','name':'CABLE Input (VB-Audio Virtual Cable)','flow':'Render','default':true,'out':'cable-out.wav'}]}");
         using var mic = new MicrophoneCapture();
         var loopback = new LoopbackCaptureService();
         using var mix = new MixEngine(loopback, mic);
@@ -212,6 +212,9 @@ public class DeviceJobTests
             Assert.InRange(Signals.Amplitude(sent, 300, 48000, 2), 0.15, 0.25);
             Assert.InRange(Signals.Amplitude(sent, 1000, 48000, 2), micEnabled ? 0.3 : 0, micEnabled ? 0.5 : 0.01);
         }
+        mix.Start("speakers", null);
+        Assert.True(mix.IsMixing);
+        mix.Stop();
         Assert.Empty(errors);
 
         mix.Start("cable", "cable");

@@ -135,7 +135,7 @@ public sealed class MixEngine : IMixEngine
         _micCapture = micCapture;
     }
 
-    public void Start(string? loopbackDeviceId, string outputDeviceId)
+    public void Start(string? loopbackDeviceId, string? outputDeviceId)
     {
         // A running mix is torn down before starting again.
         if (IsMixing)
@@ -155,7 +155,9 @@ public sealed class MixEngine : IMixEngine
 
             // Çıkış cihazı
             _enumerator = new MMDeviceEnumerator();
-            _outputDevice = _enumerator.GetDevice(outputDeviceId);
+            _outputDevice = string.IsNullOrEmpty(outputDeviceId)
+                ? _enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia)
+                : _enumerator.GetDevice(outputDeviceId);
             // Shared mode with 100 ms latency and no event sync.
             _output = new WasapiOut(_outputDevice, NAudio.CoreAudioApi.AudioClientShareMode.Shared, false, 100);
 
