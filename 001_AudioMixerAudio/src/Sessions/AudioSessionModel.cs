@@ -104,7 +104,7 @@ public class AudioSessionModel : IDisposable
         {
             // Throws if the process has already exited or access is denied; the catch then falls
             // back to "Unknown" names.
-            var process = Process.GetProcessById(ProcessId);
+            using var process = Process.GetProcessById(ProcessId);
             ProcessName = process.ProcessName;
             // MainModule can throw for protected or 64/32-bit mismatched processes, which also
             // lands in the fallback.

@@ -55,6 +55,9 @@ public class SessionService : ISessionService
             {
                 try
                 {
+                    if (!string.IsNullOrEmpty(deviceId) && device.ID != deviceId)
+                        continue;
+
                     // Each device is subscribed only once, so repeated refreshes do not stack
                     // OnSessionCreated handlers.
                     if (!_trackedDevices.Any(d => d.ID == device.ID))
@@ -77,7 +80,15 @@ public class SessionService : ISessionService
                         string sid = ctrl.GetSessionIdentifier;
                         if (existingIds.Contains(sid)) continue;
 
-                        var model = new AudioSessionModel(ctrl);
+                        AudioSessionModel model;
+                        try
+                        {
+                            model = new AudioSessionModel(ctrl);
+                        }
+                        catch (Exception)
+                        {
+                            continue;
+                        }
                         model.SessionEnded += OnSessionEnded;
                         _sessions.Add(model);
                         existingIds.Add(sid);
@@ -87,6 +98,12 @@ public class SessionService : ISessionService
                 {
                     // A device that fails mid-enumeration is skipped so the others still refresh.
                     continue;
+                }
+                finally
+                {
+                    // A device already tracked comes back as a new object from each enumeration.
+                    if (!_trackedDevices.Contains(device))
+                        device.Dispose();
                 }
             }
 
@@ -132,7 +149,15 @@ public class SessionService : ISessionService
             model.SessionEnded += OnSessionEnded;
 
             lock (_lock)
+            {
+                // RefreshSessions may have added the session while the lock was released.
+                if (_sessions.Any(s => s.SessionId == sid))
+                {
+                    model.Dispose();
+                    return;
+                }
                 _sessions.Add(model);
+            }
 
             // Subscriber exceptions are swallowed so they cannot reach the COM callback thread.
             try
