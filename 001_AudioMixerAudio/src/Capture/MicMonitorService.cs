@@ -15,7 +15,9 @@ namespace AudioMixer.Audio.Capture;
 public sealed class MicMonitorService : IDisposable
 {
     private WasapiOut?          _output;
+    private MMDevice?           _device;
     private BufferedWaveProvider? _buffer;
+    private readonly object _sync = new();
 
     // DSP monitors
     private EqualizerWaveProvider? _monitorEq;
@@ -133,7 +135,11 @@ public sealed class MicMonitorService : IDisposable
         {
             if (_enabled == value) return;
             _enabled = value;
-            if (!value) StopOutput();
+            if (!value)
+            {
+                lock (_sync)
+                    StopOutput();
+            }
         }
     }
 
@@ -143,42 +149,45 @@ public sealed class MicMonitorService : IDisposable
     /// </summary>
     public void FeedSamples(WaveFormat format, byte[] buffer, int bytesRecorded)
     {
-        // Called on the capture thread, while the properties are set from elsewhere, with no lock
-        // shared between them.
-        if (!_enabled || _disposed || bytesRecorded <= 0) return;
-
-        try
+        // Called on the capture thread, while the properties are set from elsewhere; _sync keeps
+        // a stop or a device change from another thread out of the rebuild and the add.
+        lock (_sync)
         {
-            // The format is compared by reference or equality; a changed capture format rebuilds
-            // the whole output and DSP chain.
-            if (_output == null || _format != format)
-            {
-                StopOutput();
-                _format = format;
-                StartOutput(format);
-            }
+            if (!_enabled || _disposed || bytesRecorded <= 0) return;
 
-            if (_buffer is null)
+            try
             {
-                Debug.WriteLine("[MicMonitor] Buffer is null - dropping samples");
-                return;
-            }
+                // The format is compared by reference or equality; a changed capture format
+                // rebuilds the whole output and DSP chain.
+                if (_output == null || _format != format)
+                {
+                    StopOutput();
+                    _format = format;
+                    StartOutput(format);
+                }
 
-            // Apply gain before buffering
-            if (Math.Abs(_gain - 1.0f) > 0.01f && format.BitsPerSample == 32)
-            {
-                byte[] gainBuf = buffer.Take(bytesRecorded).ToArray();
-                ApplyGain(gainBuf, bytesRecorded, _gain);
-                _buffer.AddSamples(gainBuf, 0, bytesRecorded);
+                if (_buffer is null)
+                {
+                    Debug.WriteLine("[MicMonitor] Buffer is null - dropping samples");
+                    return;
+                }
+
+                // Apply gain before buffering
+                if (Math.Abs(_gain - 1.0f) > 0.01f && format.BitsPerSample == 32)
+                {
+                    byte[] gainBuf = buffer.Take(bytesRecorded).ToArray();
+                    ApplyGain(gainBuf, bytesRecorded, _gain);
+                    _buffer.AddSamples(gainBuf, 0, bytesRecorded);
+                }
+                else
+                {
+                    _buffer.AddSamples(buffer, 0, bytesRecorded);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                _buffer.AddSamples(buffer, 0, bytesRecorded);
+                Debug.WriteLine($"[MicMonitor] FeedSamples error: {ex.Message}");
             }
-        }
-        catch (Exception ex)
-        {
-            Debug.WriteLine($"[MicMonitor] FeedSamples error: {ex.Message}");
         }
     }
 
@@ -189,12 +198,15 @@ public sealed class MicMonitorService : IDisposable
         _outputDeviceId = deviceId;
 
         // If already playing, restart on the new device
-        if (_enabled && _output != null)
+        lock (_sync)
         {
-            StopOutput();
-            // _output is non-null only after StartOutput has run with a format, so _format is set
-            // at this point.
-            StartOutput(_format!);
+            if (_enabled && _output != null)
+            {
+                StopOutput();
+                // _output is non-null only after StartOutput has run with a format, so _format is
+                // set at this point.
+                StartOutput(_format!);
+            }
         }
     }
 
@@ -202,8 +214,8 @@ public sealed class MicMonitorService : IDisposable
     {
         try
         {
-            var enumerator = new MMDeviceEnumerator();
-            var device = string.IsNullOrEmpty(_outputDeviceId)
+            using var enumerator = new MMDeviceEnumerator();
+            _device = string.IsNullOrEmpty(_outputDeviceId)
                 ? enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia)
                 : enumerator.GetDevice(_outputDeviceId);
 
@@ -243,7 +255,7 @@ public sealed class MicMonitorService : IDisposable
             _monitorPitch.Semitones = _pitchSemitones;
             _monitorPitch.IsEnabled = _pitchEnabled;
 
-            _output = new WasapiOut(device, AudioClientShareMode.Shared, useEventSync: true, latency: 50);
+            _output = new WasapiOut(_device, AudioClientShareMode.Shared, useEventSync: true, latency: 50);
             _output.Init(_monitorPitch);
             _output.Play();
         }
@@ -258,7 +270,9 @@ public sealed class MicMonitorService : IDisposable
     {
         try { _output?.Stop(); } catch { }
         try { _output?.Dispose(); } catch { }
+        try { _device?.Dispose(); } catch { }
         _output     = null;
+        _device     = null;
         _buffer     = null;
         _monitorEq  = null;
         _monitorEcho   = null;
@@ -286,8 +300,11 @@ public sealed class MicMonitorService : IDisposable
     {
         if (!_disposed)
         {
-            StopOutput();
-            _disposed = true;
+            lock (_sync)
+            {
+                StopOutput();
+                _disposed = true;
+            }
         }
     }
 }
