@@ -29,6 +29,12 @@ public class MMDeviceEnumerator : IDisposable
         return 0;
     }
 
+    public int UnregisterEndpointNotificationCallback(IMMNotificationClient client)
+    {
+        _clients.Remove(client);
+        return 0;
+    }
+
     public void Dispose()
     {
         _clients.Clear();

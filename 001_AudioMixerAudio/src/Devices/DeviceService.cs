@@ -129,6 +129,7 @@ namespace AudioMixer.Audio.Devices
         {
             if (!_disposed)
             {
+                _enumerator.UnregisterEndpointNotificationCallback(_notificationClient);
                 _enumerator.Dispose();
                 _disposed = true;
             }
