@@ -1,6 +1,3 @@
-using NAudio.CoreAudioApi;
-using AudioMixer.Audio.Sessions;
-
 namespace AudioMixer.Audio.Ducking;
 
 /// <summary>

@@ -15,9 +15,9 @@ internal sealed class DirectMixWaveProvider : IWaveProvider
     /// Sums loopback and microphone sample by sample with separate gains, so neither source drowns
     /// out the other.
     /// </summary>
-    private readonly System.Func<float> _getLoopVol;
-    private readonly System.Func<float> _getMicVol;
-    private readonly System.Func<float> _getMasterVol;
+    private readonly Func<float> _getLoopVol;
+    private readonly Func<float> _getMicVol;
+    private readonly Func<float> _getMasterVol;
     private readonly IWaveProvider _loopback;
     private readonly IWaveProvider _mic;
 
@@ -29,9 +29,9 @@ internal sealed class DirectMixWaveProvider : IWaveProvider
     public DirectMixWaveProvider(
         IWaveProvider loopback,
         IWaveProvider mic,
-        System.Func<float> getLoopVol,
-        System.Func<float> getMicVol,
-        System.Func<float> getMasterVol)
+        Func<float> getLoopVol,
+        Func<float> getMicVol,
+        Func<float> getMasterVol)
     {
         _loopback   = loopback;
         _mic        = mic;

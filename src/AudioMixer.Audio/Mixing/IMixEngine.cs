@@ -1,7 +1,5 @@
 using System;
-using AudioMixer.Audio.Capture;
 using AudioMixer.Audio.DSP;
-using AudioMixer.Audio.Ducking;
 
 namespace AudioMixer.Audio.Mixing;
 

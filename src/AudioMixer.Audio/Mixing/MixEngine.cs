@@ -159,7 +159,7 @@ public sealed class MixEngine : IMixEngine
                 ? _enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia)
                 : _enumerator.GetDevice(outputDeviceId);
             // Shared mode with 100 ms latency and no event sync.
-            _output = new WasapiOut(_outputDevice, NAudio.CoreAudioApi.AudioClientShareMode.Shared, false, 100);
+            _output = new WasapiOut(_outputDevice, AudioClientShareMode.Shared, false, 100);
 
             // Loopback
             _loopback.DataReady += OnLoopbackData;
